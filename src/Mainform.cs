@@ -485,7 +485,6 @@ namespace SSDP
             this.textBoxKey.Name = "textBoxKey";
             this.textBoxKey.Size = new System.Drawing.Size(98, 20);
             this.textBoxKey.TabIndex = 2;
-            this.textBoxKey.Visible = false;
             // 
             // buttonKey
             // 
@@ -495,7 +494,6 @@ namespace SSDP
             this.buttonKey.TabIndex = 3;
             this.buttonKey.Text = "Send key";
             this.buttonKey.UseVisualStyleBackColor = true;
-            this.buttonKey.Visible = false;
             this.buttonKey.Click += new System.EventHandler(this.buttonKey_Click);
             // 
             // buttonChannelUp
@@ -506,7 +504,6 @@ namespace SSDP
             this.buttonChannelUp.TabIndex = 4;
             this.buttonChannelUp.Text = "Cannel Up";
             this.buttonChannelUp.UseVisualStyleBackColor = true;
-            this.buttonChannelUp.Visible = false;
             this.buttonChannelUp.Click += new System.EventHandler(this.buttonChannelUp_Click);
             // 
             // Mainform

@@ -1,3 +1,4 @@
+using System;
 using System.Windows.Forms;
 using SSDP.Stubs;
 using Xunit;
@@ -13,65 +14,106 @@ namespace SSDP.Tests
     public class MainformTests
     {
         /// <summary>
-        /// Creates the window as Program does, shows it and clicks Scan, which returns when the
-        /// scan has ended.
+        /// Starts the stand-in, creates the window as Program does, shows it, clicks Scan (which
+        /// returns when the scan has ended) and hands both to check.
         /// </summary>
-        private static Mainform Scan()
+        private static void AfterScan(string protocol, Action<TvStandIn, Mainform> check)
         {
-            Mainform form = new Mainform();
-            form.Show();
-            Click(form, "buttonScan");
-            return form;
+            TvStandIn tv = new TvStandIn(protocol);
+            tv.Start();
+            try
+            {
+                using (Mainform form = new Mainform())
+                {
+                    form.Show();
+                    Click(form, "buttonScan");
+                    check(tv, form);
+                }
+            }
+            finally
+            {
+                tv.Stop();
+            }
+        }
+
+        private static Control Find(Form form, string name)
+        {
+            return form.Controls.Find(name, true)[0];
         }
 
         private static void Click(Form form, string name)
         {
-            ((Button)form.Controls.Find(name, true)[0]).PerformClick();
+            ((Button)Find(form, name)).PerformClick();
         }
 
-        private static string Text(Form form, string name)
+        private static void SendKey(Form form, string key)
         {
-            return form.Controls.Find(name, true)[0].Text;
+            Find(form, "textBoxKey").Text = key;
+            Click(form, "buttonKey");
         }
 
         [Fact]
         public void Scan2011AsksForKeyAndLogsDescription()
         {
-            TvStandIn tv = new TvStandIn("2011");
-            tv.Start();
-            try
+            AfterScan("2011", (tv, form) =>
             {
-                using (Mainform form = Scan())
-                {
-                    Assert.NotNull(tv.ShownKey);
-                    Assert.Contains("LGE", Text(form, "textBoxLogging"));
-                    Assert.Contains("<friendlyName>TV stand-in</friendlyName>", Text(form, "textBoxLogging"));
-                    Assert.Contains(":8080/hdcp/api/auth", Text(form, "textBoxLogging"));
-                }
-            }
-            finally
-            {
-                tv.Stop();
-            }
+                Assert.NotNull(tv.ShownKey);
+                Assert.Contains("LGE", Find(form, "textBoxLogging").Text);
+                Assert.Contains("<friendlyName>TV stand-in</friendlyName>", Find(form, "textBoxLogging").Text);
+                Assert.Contains(":8080/hdcp/api/auth", Find(form, "textBoxLogging").Text);
+            });
         }
 
         [Fact]
         public void ScanUdapAsksForKeyThroughUdapPath()
         {
-            TvStandIn tv = new TvStandIn("udap");
-            tv.Start();
-            try
+            AfterScan("udap", (tv, form) =>
             {
-                using (Mainform form = Scan())
-                {
-                    Assert.NotNull(tv.ShownKey);
-                    Assert.Contains(":6767/udap/api/pairing", Text(form, "textBoxLogging"));
-                }
-            }
-            finally
+                Assert.NotNull(tv.ShownKey);
+                Assert.Contains(":6767/udap/api/pairing", Find(form, "textBoxLogging").Text);
+            });
+        }
+
+        [Fact]
+        public void SendKey2011RefusesWrongKeyThenPairsWithShownKey()
+        {
+            AfterScan("2011", (tv, form) =>
             {
-                tv.Stop();
-            }
+                int channel = tv.Channel;
+                SendKey(form, "wrong");
+                Click(form, "buttonChannelUp");
+                Assert.Equal(channel, tv.Channel);
+                Assert.DoesNotContain("<session>", Find(form, "textBoxLogging").Text);
+
+                SendKey(form, tv.ShownKey);
+                Assert.Contains("<session>", Find(form, "textBoxLogging").Text);
+            });
+        }
+
+        [Fact]
+        public void ChannelUp2011MovesChannelUpOnEachClick()
+        {
+            AfterScan("2011", (tv, form) =>
+            {
+                int channel = tv.Channel;
+                SendKey(form, tv.ShownKey);
+                Click(form, "buttonChannelUp");
+                Click(form, "buttonChannelUp");
+                Assert.Equal(channel + 2, tv.Channel);
+            });
+        }
+
+        [Fact]
+        public void UdapPairsWithShownKeyAndMovesChannelUp()
+        {
+            AfterScan("udap", (tv, form) =>
+            {
+                int channel = tv.Channel;
+                SendKey(form, tv.ShownKey);
+                Click(form, "buttonChannelUp");
+                Assert.Equal(channel + 1, tv.Channel);
+                Assert.Contains(":6767/udap/api/command", Find(form, "textBoxLogging").Text);
+            });
         }
     }
 }
