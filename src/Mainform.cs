@@ -54,15 +54,15 @@ namespace SSDP
         /// <summary>
         /// Runs on a pool thread and closes the listener after 10 seconds. Nulling _ssdpSocket
         /// makes the receive loops in buttonScan_Click stop, and an in-flight call on the closed
-        /// socket ends up in its catch.
+        /// socket ends up in its catch. sender is the scan's own listener: the field is cleared in
+        /// one step and only while it still holds that listener, so a later scan's is left alone.
         /// </summary>
         private void ScanTimeout(object sender)
         {
             Thread.Sleep(10000);
-            if (_ssdpSocket != null)
+            if (Interlocked.CompareExchange(ref _ssdpSocket, null, (UdpClient)sender) == sender)
             {
-                _ssdpSocket.Close();
-                _ssdpSocket = null;
+                ((UdpClient)sender).Close();
             }
         }
 
@@ -70,7 +70,7 @@ namespace SSDP
         /// <summary>
         /// Posts the envelope and returns the response body, or the exception message if the
         /// response fails. Callers cannot tell the two apart, so buttonKey_Click only looks for
-        /// "session" in the text. Errors while writing the request stream are not caught here.
+        /// "session" in the text. Errors while connecting or writing the request are caught too.
         /// </summary>
         public string HttpPost(string ip, string port, string path, string envelope)
         {
@@ -101,12 +101,12 @@ namespace SSDP
             // envelopes would be cut short.
             webRequest.ContentLength = bytes.Length;
 
-            Stream os = webRequest.GetRequestStream();
-            os.Write(bytes, 0, bytes.Length);
-            os.Close();
-
             try
             {
+                using (Stream os = webRequest.GetRequestStream())
+                {
+                    os.Write(bytes, 0, bytes.Length);
+                }
 
                 using (WebResponse webResponse = (HttpWebResponse)webRequest.GetResponse())
                 using (Stream stream = webResponse.GetResponseStream())
@@ -228,9 +228,6 @@ namespace SSDP
             buttonKey.Enabled = false;
             buttonChannelUp.Enabled = false;
 
-            // Start the timer before the blocking work so the scan is always bounded.
-            ThreadPool.QueueUserWorkItem(ScanTimeout);
-
             IPAddress IP_MULTICAST = IPAddress.Parse("239.255.255.250");
             int MULTICAST_PORT = 1900;
 
@@ -275,6 +272,8 @@ namespace SSDP
 
             // Rebinds the same port that was just freed by closing the sending socket.
             _ssdpSocket = new UdpClient(localEndPoint);
+            // Start the timer before the blocking work so the scan is always bounded.
+            ThreadPool.QueueUserWorkItem(ScanTimeout, _ssdpSocket);
             IPEndPoint _remoteEp = new IPEndPoint(IPAddress.Any, 0);
             List<String> IDs = new List<string>();
             String url = "";
@@ -331,15 +330,14 @@ namespace SSDP
                             {
                                 HttpWebRequest wr = (HttpWebRequest)WebRequest.Create(url);
                                 wr.UserAgent = "UDAP/2.0";
-                                WebResponse wresp = wr.GetResponse();
-                                Stream s = wresp.GetResponseStream();
-                                StreamReader sr = new StreamReader(s, System.Text.Encoding.UTF8);
-                                string xml = sr.ReadToEnd();
-                                textBoxLogging.Text += xml + "\r\n\r\n";
-                                textBoxLogging.Refresh();
-                                sr.Close();
-                                s.Close();
-                                wresp.Close();
+                                using (WebResponse wresp = wr.GetResponse())
+                                using (Stream s = wresp.GetResponseStream())
+                                using (StreamReader sr = new StreamReader(s, System.Text.Encoding.UTF8))
+                                {
+                                    string xml = sr.ReadToEnd();
+                                    textBoxLogging.Text += xml + "\r\n\r\n";
+                                    textBoxLogging.Refresh();
+                                }
                                 string[] urlArray = url.Substring(7).Split(':');
                                 _ip = urlArray[0];
                                 if (_port == "6767")

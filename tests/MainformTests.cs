@@ -100,6 +100,11 @@ namespace SSDP.Tests
                 Click(form, "buttonChannelUp");
                 Click(form, "buttonChannelUp");
                 Assert.Equal(channel + 2, tv.Channel);
+
+                // A TV that is switched off refuses the connection: the click must return, not throw.
+                tv.Stop();
+                Click(form, "buttonChannelUp");
+                Assert.Equal(channel + 2, tv.Channel);
             });
         }
 
