@@ -108,7 +108,7 @@ namespace SSDP
                     os.Write(bytes, 0, bytes.Length);
                 }
 
-                using (WebResponse webResponse = (HttpWebResponse)webRequest.GetResponse())
+                using (WebResponse webResponse = webRequest.GetResponse())
                 using (Stream stream = webResponse.GetResponseStream())
                 using (StreamReader reader = new StreamReader(stream, System.Text.Encoding.UTF8))
                 {
@@ -232,7 +232,6 @@ namespace SSDP
             int MULTICAST_PORT = 1900;
 
             IPAddress[] addressList = Dns.GetHostByName(Dns.GetHostName()).AddressList;
-            System.Net.IPHostEntry MYIP = System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName());
 
             Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             // Binds to the first address of the host. On a machine with several interfaces that
@@ -275,7 +274,6 @@ namespace SSDP
             // Start the timer before the blocking work so the scan is always bounded.
             ThreadPool.QueueUserWorkItem(ScanTimeout, _ssdpSocket);
             IPEndPoint _remoteEp = new IPEndPoint(IPAddress.Any, 0);
-            List<String> IDs = new List<string>();
             String url = "";
 
             int timeout;
