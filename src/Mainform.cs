@@ -54,15 +54,15 @@ namespace SSDP
         /// <summary>
         /// Runs on a pool thread and closes the listener after 10 seconds. Nulling _ssdpSocket
         /// makes the receive loops in buttonScan_Click stop, and an in-flight call on the closed
-        /// socket ends up in its catch. sender is the scan's own listener: the field is cleared in
-        /// one step and only while it still holds that listener, so a later scan's is left alone.
+        /// socket ends up in its catch. listener is the scan's own: the field is cleared in one
+        /// step and only while it still holds that listener, so a later scan's is left alone.
         /// </summary>
-        private void ScanTimeout(object sender)
+        private void ScanTimeout(object listener)
         {
             Thread.Sleep(10000);
-            if (Interlocked.CompareExchange(ref _ssdpSocket, null, (UdpClient)sender) == sender)
+            if (Interlocked.CompareExchange(ref _ssdpSocket, null, (UdpClient)listener) == listener)
             {
-                ((UdpClient)sender).Close();
+                ((UdpClient)listener).Close();
             }
         }
 
@@ -246,7 +246,7 @@ namespace SSDP
             socket.SetSocketOption(SocketOptionLevel.IP,
                                         SocketOptionName.AddMembership, option);
 
-            IPEndPoint ipepBrdcst = new IPEndPoint(IP_MULTICAST, MULTICAST_PORT);
+            IPEndPoint multicastEndPoint = new IPEndPoint(IP_MULTICAST, MULTICAST_PORT);
 
             String dataToSend = "M-SEARCH * HTTP/1.1\r\n";
             dataToSend += "HOST: 239.255.255.250:1900\r\n";
@@ -258,9 +258,9 @@ namespace SSDP
             Byte[] send_buffer = Encoding.ASCII.GetBytes(dataToSend);
 
             // Multicast the M-SEARCH...3 times
-            socket.SendTo(send_buffer, ipepBrdcst);
-            socket.SendTo(send_buffer, ipepBrdcst);
-            socket.SendTo(send_buffer, ipepBrdcst);
+            socket.SendTo(send_buffer, multicastEndPoint);
+            socket.SendTo(send_buffer, multicastEndPoint);
+            socket.SendTo(send_buffer, multicastEndPoint);
 
             // Remember the OS-chosen port: replies are unicast back to the port the M-SEARCH came
             // from, so the listener must bind the same endpoint.
@@ -273,14 +273,14 @@ namespace SSDP
             _ssdpSocket = new UdpClient(localEndPoint);
             // Start the timer before the blocking work so the scan is always bounded.
             ThreadPool.QueueUserWorkItem(ScanTimeout, _ssdpSocket);
-            IPEndPoint _remoteEp = new IPEndPoint(IPAddress.Any, 0);
+            IPEndPoint remoteEndPoint = new IPEndPoint(IPAddress.Any, 0);
             String url = "";
 
             int timeout;
             byte[] buffer;
             while (_ssdpSocket != null)
             {
-                _remoteEp = new IPEndPoint(IPAddress.Any, 0);
+                remoteEndPoint = new IPEndPoint(IPAddress.Any, 0);
                 try
                 {
                     timeout = 0;
@@ -290,7 +290,7 @@ namespace SSDP
                         // counter and ScanTimeout can end the loop.
                         if (_ssdpSocket.Available > 0)
                         {
-                            buffer = _ssdpSocket.Receive(ref _remoteEp);
+                            buffer = _ssdpSocket.Receive(ref remoteEndPoint);
                             String recv_data = Encoding.ASCII.GetString(buffer, 0, buffer.Length);
                             textBoxLogging.Text += recv_data + "\r\n";
                             textBoxLogging.Refresh();
